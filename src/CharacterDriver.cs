@@ -20,6 +20,7 @@ public sealed class CharacterDriver : MonoBehaviour
     private Texture2D? texture;
     private float nextScan;
     private readonly Dictionary<int, VillagerRig> rigs = new();
+    private readonly Dictionary<int, LobbyVillagerRig> lobbyRigs = new();
     private readonly Dictionary<int, float> retryAt = new();
 
     /// <summary>
@@ -89,7 +90,7 @@ public sealed class CharacterDriver : MonoBehaviour
         }
         // Turning the look off removes every rig. Clear also drops pending retries, so turning it
         // back on tries each slot straight away.
-        if (!Plugin.Enabled.Value && rigs.Count > 0) Clear();
+        if (!Plugin.Enabled.Value && rigs.Count + lobbyRigs.Count > 0) Clear();
     }
 
     public void LateUpdate()
@@ -158,12 +159,37 @@ public sealed class CharacterDriver : MonoBehaviour
                 Plugin.Logger.LogWarning($"槽位 {slot} 保留原人物，未替换：{exception.Message}");
             }
         }
+        // The lobby preview shows the local player, so it needs IncludeLocalPlayer. A bar with no
+        // character yet throws and waits 15 seconds, as a slot does.
+        if (Plugin.IncludeLocal.Value)
+            foreach (var found in FindObjectsOfType(Il2CppType.Of<CM_PlayerLobbyBar>()))
+            {
+                var bar = found.Cast<CM_PlayerLobbyBar>();
+                if (bar == null || !bar.gameObject.activeInHierarchy) continue;
+                var id = bar.GetInstanceID();
+                alive.Add(id);
+                if (lobbyRigs.ContainsKey(id) || (retryAt.TryGetValue(id, out var retryAfter) && Time.unscaledTime < retryAfter))
+                    continue;
+                try
+                {
+                    lobbyRigs.Add(id, new LobbyVillagerRig(bar, model!, texture!));
+                    retryAt.Remove(id);
+                    Plugin.Logger.LogInfo($"村民外观已挂载：大厅预览 {bar.name}");
+                }
+                catch (Exception exception)
+                {
+                    retryAt[id] = Time.unscaledTime + 15f;
+                    Plugin.Logger.LogWarning($"大厅预览 {bar.name} 保留原人物，未替换：{exception.Message}");
+                }
+            }
         // Keys are copied with ToArray because the dictionary is changed inside the loop.
         foreach (var id in rigs.Keys.Where(id => !alive.Contains(id)).ToArray())
         {
             rigs[id].Dispose();
             rigs.Remove(id);
         }
+        foreach (var id in lobbyRigs.Keys.Where(id => !alive.Contains(id)).ToArray())
+            if (lobbyRigs.Remove(id, out var rig)) rig.Dispose();
         // Retry times for agents no longer present are dropped so the table does not keep growing.
         foreach (var id in retryAt.Keys.Where(id => !alive.Contains(id)).ToArray())
             retryAt.Remove(id);
@@ -172,7 +198,9 @@ public sealed class CharacterDriver : MonoBehaviour
     private void Clear()
     {
         foreach (var rig in rigs.Values) rig.Dispose();
+        foreach (var rig in lobbyRigs.Values) rig.Dispose();
         rigs.Clear();
+        lobbyRigs.Clear();
         retryAt.Clear();
     }
 
@@ -204,26 +232,9 @@ internal sealed partial class LobbyVillagerRig : IDisposable
         if (renderers.Length == 0) throw new InvalidOperationException("大厅人物蒙皮网格未生成");
         try
         {
-            var bones = new Dictionary<string, Transform>(StringComparer.Ordinal);
-            foreach (var name in ModelData.BoneNames)
-            {
-                Transform? bone = null;
-                // Humanoid rigs resolve bones through the avatar. When that gives nothing, the
-                // hierarchy is searched by name.
-                if (animator.isHuman && Enum.TryParse<HumanBodyBones>(name, out var body)) bone = animator.GetBoneTransform(body);
-                if (bone == null) bone = FindBone(animator.transform, name);
-                if (bone == null) throw new InvalidOperationException("大厅人物缺少骨骼 " + name);
-                bones.Add(name, bone);
-            }
+            var bones = FindBones(animator, "大厅人物");
             var root = bar.m_playerModelAlign ?? animator.transform;
-            var head = root.InverseTransformPoint(bones["Head"].position);
-            var foot = root.InverseTransformPoint(bones["LeftFoot"].position);
-            // Maps model units to the character's head-to-left-foot height in root space. Example:
-            // a gap of 1.6 over a model height of 2.0 gives 0.8. Validate keeps the divisor at
-            // least 0.5.
-            var scale = Mathf.Abs(head.y - foot.y) / (model.SourceHeadHeight - model.SourceFootHeight);
-            if (!float.IsFinite(scale) || scale is < 0.25f or > 3f)
-                throw new InvalidOperationException("大厅人物比例异常");
+            var scale = HeightScale(root, bones, model, "大厅人物");
             material = CreateMaterial(texture);
             foreach (var part in model.Parts)
             {
@@ -232,19 +243,7 @@ internal sealed partial class LobbyVillagerRig : IDisposable
                 // part follows that bone once parented.
                 var vertices = part.Vertices.Select(vertex => bone.InverseTransformPoint(
                     root.TransformPoint(new Vector3(vertex[0], vertex[1], vertex[2]) * scale))).ToArray();
-                Mesh mesh = new(); mesh.name = "TORLETO_LobbyVillager_" + part.Name;
-                mesh.vertices = vertices;
-                mesh.uv = part.UV.Select(uv => new Vector2(uv[0], uv[1])).ToArray();
-                mesh.triangles = part.Triangles.ToArray();
-                mesh.RecalculateNormals(); mesh.RecalculateBounds();
-                meshes.Add(mesh);
-                // Taking the original renderer's layer keeps the new parts visible to the same
-                // cameras.
-                var visual = new GameObject("TORLETO_LobbyVillager_" + part.Name) { layer = renderers[0].gameObject.layer };
-                visual.transform.SetParent(bone, false);
-                visual.AddComponent<MeshFilter>().sharedMesh = mesh;
-                visual.AddComponent<MeshRenderer>().sharedMaterial = material;
-                objects.Add(visual);
+                objects.Add(BuildPart("TORLETO_LobbyVillager_", part, bone, vertices, renderers[0].gameObject.layer, material, meshes));
             }
             foreach (var renderer in renderers)
             {
@@ -258,6 +257,54 @@ internal sealed partial class LobbyVillagerRig : IDisposable
             Dispose();
             throw;
         }
+    }
+
+    /// <summary>Finds each bone of ModelData.BoneNames; the owner ("大厅人物") starts the error.</summary>
+    internal static Dictionary<string, Transform> FindBones(Animator animator, string owner)
+    {
+        var bones = new Dictionary<string, Transform>(StringComparer.Ordinal);
+        foreach (var name in ModelData.BoneNames)
+        {
+            Transform? bone = null;
+            // Humanoid rigs resolve bones through the avatar. When that gives nothing, the
+            // hierarchy is searched by name.
+            if (animator.isHuman && Enum.TryParse<HumanBodyBones>(name, out var body)) bone = animator.GetBoneTransform(body);
+            if (bone == null) bone = FindBone(animator.transform, name);
+            if (bone == null) throw new InvalidOperationException(owner + "缺少骨骼 " + name);
+            bones.Add(name, bone);
+        }
+        return bones;
+    }
+
+    internal static float HeightScale(Transform root, Dictionary<string, Transform> bones, ModelData model, string owner)
+    {
+        var head = root.InverseTransformPoint(bones["Head"].position);
+        var foot = root.InverseTransformPoint(bones["LeftFoot"].position);
+        // Maps model units to the character's head-to-left-foot height in root space. Example:
+        // a gap of 1.6 over a model height of 2.0 gives 0.8. Validate keeps the divisor at
+        // least 0.5.
+        var scale = Mathf.Abs(head.y - foot.y) / (model.SourceHeadHeight - model.SourceFootHeight);
+        if (!float.IsFinite(scale) || scale is < 0.25f or > 3f)
+            throw new InvalidOperationException(owner + "比例异常");
+        return scale;
+    }
+
+    /// <summary>Meshes one part from vertices in the bone's space and hangs it on the bone.</summary>
+    internal static GameObject BuildPart(string prefix, ModelPart part, Transform bone, Vector3[] vertices, int layer, Material material, List<Mesh> meshes)
+    {
+        Mesh mesh = new(); mesh.name = prefix + part.Name;
+        mesh.vertices = vertices;
+        mesh.uv = part.UV.Select(uv => new Vector2(uv[0], uv[1])).ToArray();
+        mesh.triangles = part.Triangles.ToArray();
+        mesh.RecalculateNormals(); mesh.RecalculateBounds();
+        meshes.Add(mesh);
+        // Taking the original renderer's layer keeps the new parts visible to the same
+        // cameras.
+        var visual = new GameObject(prefix + part.Name) { layer = layer };
+        visual.transform.SetParent(bone, false);
+        visual.AddComponent<MeshFilter>().sharedMesh = mesh;
+        visual.AddComponent<MeshRenderer>().sharedMaterial = material;
+        return visual;
     }
 
     /// <summary>
@@ -277,7 +324,7 @@ internal sealed partial class LobbyVillagerRig : IDisposable
         return null;
     }
 
-    private static Material CreateMaterial(Texture2D texture)
+    internal static Material CreateMaterial(Texture2D texture)
     {
         // Shaders are tried in order; the first that exists and is supported on this device is
         // used.
