@@ -227,7 +227,7 @@ internal sealed partial class LobbyVillagerRig : IDisposable
     internal LobbyVillagerRig(CM_PlayerLobbyBar bar, ModelData model, Texture2D texture)
     {
         var animator = bar.m_playerAnim ?? throw new InvalidOperationException("大厅人物动画未生成");
-        var renderers = (bar.m_playerModelRenderers?.Where(renderer => renderer != null && renderer.sharedMesh != null).ToArray())
+        var renderers = bar.m_playerModelRenderers?.Where(renderer => renderer != null && renderer.sharedMesh != null).ToArray()
             ?? Array.Empty<SkinnedMeshRenderer>();
         if (renderers.Length == 0) throw new InvalidOperationException("大厅人物蒙皮网格未生成");
         try
@@ -292,11 +292,12 @@ internal sealed partial class LobbyVillagerRig : IDisposable
     /// <summary>Meshes one part from vertices in the bone's space and hangs it on the bone.</summary>
     internal static GameObject BuildPart(string prefix, ModelPart part, Transform bone, Vector3[] vertices, int layer, Material material, List<Mesh> meshes)
     {
-        Mesh mesh = new(); mesh.name = prefix + part.Name;
+        var mesh = new Mesh { name = prefix + part.Name };
         mesh.vertices = vertices;
         mesh.uv = part.UV.Select(uv => new Vector2(uv[0], uv[1])).ToArray();
         mesh.triangles = part.Triangles.ToArray();
-        mesh.RecalculateNormals(); mesh.RecalculateBounds();
+        mesh.RecalculateNormals();
+        mesh.RecalculateBounds();
         meshes.Add(mesh);
         // Taking the original renderer's layer keeps the new parts visible to the same
         // cameras.
